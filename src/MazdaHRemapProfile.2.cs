@@ -1,0 +1,23 @@
+using System;
+using System.Security.Cryptography;
+using System.Windows.Forms;
+
+namespace TortaTra
+{
+    public static partial class MazdaHRemapProfile
+    {
+        /// <summary>
+        /// One predefined firmware change: original and replacement bytes, an anchor pattern
+        /// located at AnchorOffset, and positions to patch.
+        /// </summary>
+        private sealed class Block
+        {
+            public int Start; public int AnchorOffset; public byte[] Before; public byte[] After; public byte[] Anchor; public int[] Patch;
+            /// <summary>
+            /// Before, After and Anchor arrive as Base64 text; malformed input throws
+            /// FormatException here.
+            /// </summary>
+            public Block(int s,string a,string b,int o,string anchor,int[] patch){Start=s;Before=Convert.FromBase64String(a);After=Convert.FromBase64String(b);AnchorOffset=o;Anchor=Convert.FromBase64String(anchor);Patch=patch;}
+        }
+    }
+}
