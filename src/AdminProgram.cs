@@ -10,7 +10,8 @@ public static class AdminProgram {
     public static void Main() {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        using (LoginDialog login = new LoginDialog("https://files-server.example/")) {
+        // TORTATRA_SERVER, when set, names another server than the built-in address.
+        using (LoginDialog login = new LoginDialog(Environment.GetEnvironmentVariable("TORTATRA_SERVER") ?? "https://files-server.example/")) {
             if (login.ShowDialog() != DialogResult.OK) return;
             // Non-super-admin accounts are logged out before exit, so their session ends.
             if (!login.Result.IsSuperAdmin) {

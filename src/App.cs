@@ -62,12 +62,13 @@ namespace TortaTra
 
         public static bool Within(string path, string root)
         {
-            // Trailing backslashes are trimmed so "C:\a\" and "C:\a" compare equal; the separator
-            // added in the StartsWith test stops "C:\ab" counting as inside "C:\a".
-            var p = Path.GetFullPath(path).TrimEnd('\\');
-            var r = Path.GetFullPath(root).TrimEnd('\\');
+            // Trailing separators are trimmed so "C:\a\" and "C:\a" compare equal; the separator
+            // added in the StartsWith test stops "C:\ab" counting as inside "C:\a". The system's
+            // own separator is used, so the test also holds for "/" paths under Mono.
+            var p = Path.GetFullPath(path).TrimEnd('\\', Path.DirectorySeparatorChar);
+            var r = Path.GetFullPath(root).TrimEnd('\\', Path.DirectorySeparatorChar);
             return p.Equals(r, StringComparison.OrdinalIgnoreCase) ||
-                   p.StartsWith(r + "\\", StringComparison.OrdinalIgnoreCase);
+                   p.StartsWith(r + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }
 
         public string Payload(Entry e)
@@ -176,7 +177,7 @@ namespace TortaTra
                 TextAlign = ContentAlignment.MiddleLeft
             };
         }
-        public static Button Button(string text, bool accent)
+        public static Button Button(string text, bool accent = false)
         {
             return new RacingButton
             {

@@ -82,6 +82,8 @@ public class MainWindow : Form
             BackColor = UI.Panel, ForeColor = UI.Text, SelectionBackColor = Color.FromArgb(35, 81, 83),
             SelectionForeColor = Color.White, Padding = new Padding(4)
         };
+        // Mono's DataGridView does not fall back to the grid's font for a cell style without one.
+        grid.DefaultCellStyle.Font = Font;
         grid.AlternatingRowsDefaultCellStyle.BackColor = Color.FromArgb(29, 40, 54);
         grid.GridColor = UI.Bg;
         grid.RowTemplate.Height = 36;
@@ -475,3 +477,9 @@ public class MainWindow : Form
         builder.ShowDialog(this);
     }
 }
+
+/// <summary>
+/// Starts the file library on the data folder beside the executable. Returns 1 when it cannot
+/// start, for example on a damaged catalog.xml.
+/// </summary>
+public static class LibraryProgram{[STAThread]public static int Main(){Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);try{Application.Run(new MainWindow(new Store(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"data"))));return 0;}catch(Exception ex){MessageBox.Show(ex.Message,"เปิดคลังไฟล์ไม่สำเร็จ");return 1;}}}

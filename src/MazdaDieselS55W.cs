@@ -12,6 +12,29 @@ public static partial class MazdaDieselS55W {
     static readonly Layout[] Layouts;
     static readonly Template[] Templates;
     static readonly byte[][] Erased3793Tables;
+    /// <summary>
+    /// The tables are derived from MazdaDieselOriginals' factory references: one layout per
+    /// distinct Starts, with table 5 read as big-endian codes, and one template per reference
+    /// holding its tables 0 to 4. Prefix and suffix bytes are not known, so they stay empty.
+    /// </summary>
+    static MazdaDieselS55W() {
+        Widths = new[] { 1, 2, 2, 2, 2, 2 };
+        var layouts = new System.Collections.Generic.List<Layout>();
+        var templates = new System.Collections.Generic.List<Template>();
+        foreach (var reference in MazdaDieselOriginals.References) {
+            var index = layouts.FindIndex(l => l.Starts.SequenceEqual(reference.Starts));
+            if (index < 0) {
+                var table = reference.Tables[5];
+                layouts.Add(new Layout { Rows = reference.Rows, Starts = reference.Starts,
+                    Codes = Enumerable.Range(0, reference.Rows).Select(row => table[row * 2] * 256 + table[row * 2 + 1]).ToArray() });
+                index = layouts.Count - 1;
+            }
+            templates.Add(new Template { Layout = index, Tables = reference.Tables.Take(5).ToArray(), Prefix = new byte[0], Suffix = new byte[0] });
+        }
+        Layouts = layouts.ToArray();
+        Templates = templates.ToArray();
+        Erased3793Tables = MazdaDieselOriginals.References.First(r => r.Software == "S51K-188K2-H").Tables;
+    }
     static bool Equal(byte[] data, int start, byte[] reference) {
         for (var i = 0; i < reference.Length; i++) if (data[start + i] != reference[i]) return false;
         return true;

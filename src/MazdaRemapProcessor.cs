@@ -10,6 +10,22 @@ namespace TortaTra
         private sealed class Block
         {
             public int Start; public byte[] Anchor = new byte[0], Before = new byte[0], After = new byte[0]; public int AnchorOffset; public int[] Patch = new int[0];
+
+            public Block() { }
+
+            public Block(int s, string a, string b, int o, string anchor, int[] patch)
+            {
+                Start = s;
+                // Convert.FromBase64String throws FormatException on malformed text, so one bad
+                // string fails the whole Block at construction.
+                Before = Convert.FromBase64String(a);
+                After = Convert.FromBase64String(b);
+                AnchorOffset = o;
+                Anchor = Convert.FromBase64String(anchor);
+                // Stores the caller's array itself, so later changes to that array show through
+                // Patch.
+                Patch = patch;
+            }
         }
         private static readonly Block[] Blocks = new[]{
             new Block{Start=0x3BC05A,Anchor=new byte[]{0xFF,0xFE,0x7F,0x00,0xFF,0xFE,0x7F,0x00,0xFF,0xFE,0x7F,0x00,0xFF,0xFF,0xFF,0x00,0xFF,0xFE,0x79,0x0B},Before=new byte[]{0x00,0x00,0x00,0x00,0x00,0xFE,0xFF,0xFE,0xFF,0xFE,0xFF,0x0B},After=new byte[]{0xEF,0xFA,0xF7,0xFA,0x00,0xFE,0xFF,0xFE,0xFF,0xFE,0xFF,0x0B},AnchorOffset=6,Patch=new[]{0,1,2,3}},

@@ -217,7 +217,7 @@ public class CenterBanner : Control {
         Graphics graphics = e.Graphics;
         graphics.SmoothingMode = SmoothingMode.AntiAlias;
         using (LinearGradientBrush brush = new LinearGradientBrush(ClientRectangle,
-            Color.FromArgb(24, 29, 31), UI.Bg, 0))
+            Color.FromArgb(24, 29, 31), UI.Bg, 0f))
             graphics.FillRectangle(brush, ClientRectangle);
         using (Pen pen = new Pen(Color.FromArgb(23, 255, 255, 255))) for (int x = -Height; x < Width; x += 7)
             graphics.DrawLine(pen, x, Height, x + Height, 0);
