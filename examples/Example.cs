@@ -4,7 +4,7 @@
 // and Wire.Account; a library window shows LibraryBanner, LibrarySearchInput and one SeriesTile per
 // model the account allows; a tile opens a BIN and runs Wire.CheckAccess, Identify, DtcList, the
 // DtcSelectionDialog, BatchProcess and Process, saving each result as a new file; MazdaFunctionDialog
-// (authorized by MAZDA_EDIT) and FeaturePreviewDialog open from the library window.
+// (authorized by MAZDA_EDIT) and FeaturePreviewDialog for MAZDA or MITSUBISHI open from the library window.
 using System; using System.Drawing; using System.IO; using System.Linq; using System.Windows.Forms;
 namespace TortaTra.Example {
  public static class ExampleProgram{
@@ -44,7 +44,7 @@ namespace TortaTra.Example {
    search.TextChanged+=(s,e)=>{foreach(Control t in tiles.Controls)t.Visible=((string)t.Tag).IndexOf(search.Text.Trim(),StringComparison.OrdinalIgnoreCase)>=0;};
    var actions=new FlowLayoutPanel{Dock=DockStyle.Fill};layout.Controls.Add(actions,0,3);
    var functions=UI.Button("MAZDA / ฟังก์ชัน IC • SSU");functions.Width=300;functions.Click+=(s,e)=>{using(var d=new MazdaFunctionDialog(()=>Wire.CheckAccess(settings,"MAZDA","MAZDA_EDIT")))d.ShowDialog(this);};actions.Controls.Add(functions);
-   var preview=UI.Button("ทดลองฟังก์ชัน MAZDA 2 ดีเซล");preview.Width=300;preview.Click+=(s,e)=>{using(var d=new FeaturePreviewDialog("MAZDA","MAZDA 2 ดีเซล"))d.ShowDialog(this);};actions.Controls.Add(preview);
+   foreach(var brand in new[]{"MAZDA","MITSUBISHI"}){string b=brand;var preview=UI.Button("ทดลองฟังก์ชัน "+b);preview.Width=260;preview.Click+=(s,e)=>{using(var d=new FeaturePreviewDialog(b,null))d.ShowDialog(this);};actions.Controls.Add(preview);}
    line.ForeColor=UI.Muted;line.Text=status.Name+" • "+status.ProfileCount+" โปรไฟล์ • "+account.Name+" • "+account.Models.Length+" / "+account.MaxModels+" รุ่น • หมดอายุ "+account.ExpiresUtc.ToLocalTime().ToString("yyyy-MM-dd");layout.Controls.Add(line,0,4);
   }
   void OpenBin(string model){string path;using(var d=new OpenFileDialog{Filter="BIN (*.bin)|*.bin|All files (*.*)|*.*"}){if(d.ShowDialog(this)!=DialogResult.OK)return;path=d.FileName;}

@@ -36,7 +36,8 @@ namespace TortaTra
         private static int LocateBlock(byte[] data, Block b)
         {
             int found = -1;
-            for (int s = Math.Max(0, b.Start - 131072); s <= Math.Min(data.Length - b.Before.Length, b.Start + 131072); s++)
+            // The anchor can reach past the block's own bytes, so the last start leaves room for both.
+            for (int s = Math.Max(0, b.Start - 131072); s <= Math.Min(data.Length - Math.Max(b.Before.Length, b.AnchorOffset + b.Anchor.Length), b.Start + 131072); s++)
             {
                 int k = 0; for (; k < b.Anchor.Length && data[s + b.AnchorOffset + k] == b.Anchor[k]; k++) ;
                 if (k != b.Anchor.Length) continue;

@@ -97,6 +97,15 @@ namespace TortaTra.Tests
             Assert.Throws<InvalidDataException>(() => MazdaDieselS55W.Process(Samples.Mazda(), "REMAP"));
         }
 
+        [Fact]
+        public void RemapRefusesWithItsOwnMessageAndDiagnosesAnyFile()
+        {
+            byte[] data = Samples.Mazda();
+            Assert.Throws<InvalidDataException>(() => MazdaRemapProcessor.Process(data));
+            Assert.Throws<InvalidDataException>(() => MazdaRemapProcessor.Process(new byte[1000]));
+            Assert.Contains("295", MazdaRemapProcessor.Diagnose(data));
+        }
+
         static object[] Layouts()
         {
             var type = typeof(Wire).Assembly.GetType("TortaTra.MitsubishiStructuralLayouts");
