@@ -10,8 +10,7 @@ namespace TortaTra
 
         public static bool IncludesDpfCode(int code)
         {
-            for (int i = 0; i < Dpf.Length; i += 2) if (code >= Dpf[i] && code <= Dpf[i + 1]) return true;
-            return false;
+            return MazdaSystemGroups.InRanges(Dpf, code);
         }
     }
 }

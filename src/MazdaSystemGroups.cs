@@ -18,7 +18,7 @@ namespace TortaTra
         // EGR flow, valves, position sensors, throttle, cooling and system performance.
         static readonly int[] Egr = { 0x0400, 0x040F, 0x042E, 0x042F, 0x045A, 0x045F, 0x046C, 0x046F, 0x0486, 0x0489, 0x0490, 0x0490, 0x049A, 0x049D, 0x2413, 0x2413, 0x2425, 0x2427, 0x2457, 0x2457 };
 
-        static bool InRanges(int[] ranges, int code)
+        internal static bool InRanges(int[] ranges, int code)
         {
             for (int i = 0; i < ranges.Length; i += 2) if (code >= ranges[i] && code <= ranges[i + 1]) return true;
             return false;

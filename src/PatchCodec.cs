@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -73,8 +72,8 @@ namespace TortaTra
                 if (hex.Length % 2 != 0 || offset + hex.Length / 2 > output.Length) throw new InvalidDataException("แพตช์ชี้ตำแหน่งนอกไฟล์ออริ");
                 for (int i = 0; i < hex.Length / 2; i++) output[offset + i] = Convert.ToByte(hex.Substring(i * 2, 2), 16);
             }
-            Match target = Regex.Match(patchText, "(?m)^# TARGET_SHA256: ([^\\r\\n]+)\\r?$");
-            if (target.Success && target.Groups[1].Value.Trim() != Sha(output)) throw new InvalidDataException("ผลประกอบไม่ตรง SHA-256 ปลายทางของแพตช์");
+            string target = ClientLibrary.Header(patchText, "TARGET_SHA256");
+            if (target != "" && target != Sha(output)) throw new InvalidDataException("ผลประกอบไม่ตรง SHA-256 ปลายทางของแพตช์");
             return output;
         }
 

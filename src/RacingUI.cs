@@ -28,9 +28,13 @@ public class RacingCard : Panel {
         path.CloseFigure();
         return path;
     }
+    /// <summary>
+    /// The colour around a rounded shape: the parent's, or the page background when the parent is
+    /// transparent or missing.
+    /// </summary>
+    internal static Color Outside(Control c) { return c.Parent == null || c.Parent.BackColor.A < 255 ? UI.Bg : c.Parent.BackColor; }
     protected override void OnPaintBackground(PaintEventArgs e) {
-        Color outside = Parent == null || Parent.BackColor.A < 255 ? UI.Bg : Parent.BackColor;
-        using (SolidBrush b = new SolidBrush(outside)) e.Graphics.FillRectangle(b, ClientRectangle);
+        using (SolidBrush b = new SolidBrush(Outside(this))) e.Graphics.FillRectangle(b, ClientRectangle);
     }
     protected override void OnPaint(PaintEventArgs e) {
         if (Width < 3 || Height < 3) return;
@@ -65,8 +69,7 @@ public class RacingButton : Button {
     protected override void OnLostFocus(EventArgs e) { Invalidate(); base.OnLostFocus(e); }
     protected override void OnPaint(PaintEventArgs e) {
         Graphics g = e.Graphics;
-        Color outside = Parent == null || Parent.BackColor.A < 255 ? UI.Bg : Parent.BackColor;
-        g.Clear(outside);
+        g.Clear(RacingCard.Outside(this));
         if (Width < 4 || Height < 4) return;
         g.SmoothingMode = SmoothingMode.AntiAlias;
         Rectangle r = new Rectangle(1, 1, Width - 3, Height - 3);

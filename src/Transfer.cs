@@ -122,7 +122,7 @@ public class ClientLibrary {
   /// Matches a whole line "# KEY: value" and returns the trimmed value, or an empty string when the
   /// header is absent.
   /// </summary>
-  static string Header(string text,string key) { Match m=Regex.Match(text,"(?m)^# "+key+": ([^\\r\\n]+)\\r?$"); return m.Success?m.Groups[1].Value.Trim():""; }
+  internal static string Header(string text,string key) { Match m=Regex.Match(text,"(?m)^# "+key+": ([^\\r\\n]+)\\r?$"); return m.Success?m.Groups[1].Value.Trim():""; }
 
   public void Export(ClientPatch patch, string originalPath, byte[] original, string destination) {
     if(!Files.Contains(patch)) throw new InvalidDataException("รายการไม่อยู่ในคลังที่เลือก");
