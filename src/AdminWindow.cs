@@ -35,6 +35,7 @@ namespace TortaTra
         bool syncingTree;
         bool loadingAccount;
         bool editingDirty;
+        bool restoringCell;
         public AdminWindow(ConnectionSettings initial = null)
         {
             Text = "TORTATRA / ADMIN CONTROL"; Size = new Size(1280, 800); MinimumSize = new Size(900, 600);
@@ -51,7 +52,7 @@ namespace TortaTra
             // controls do not mark the form dirty; SetClean then resets the unsaved marker for the
             // newly shown account.
             grid.CurrentCellChanged += (_, __) => {
-                if (grid.CurrentRow == null) return; var u = grid.CurrentRow.Tag as AccessUser; if (u == null) return;
+                if (grid.CurrentRow == null || restoringCell) return; var u = grid.CurrentRow.Tag as AccessUser; if (u == null) return;
                 loadingAccount=true; selectedId = u.Id; name.Text = u.Name;quota.Value = u.MaxModels;
                 enabled.Checked = u.Enabled; expiry.Value = u.ExpiresUtc.ToLocalTime();
                 // Check state is matched by index, which relies on the list items being added in
@@ -196,7 +197,7 @@ namespace TortaTra
             // itself, and it also ignores the checks made while SyncPermissionTree rebuilds the
             // tree. A group node passes its state to every child that is visible under the current
             // search.
-            modelTree.AfterCheck+=(o,e)=>{if(syncingTree)return;syncingTree=true;try{if(e.Node.Tag is int)models.SetItemChecked((int)e.Node.Tag,e.Node.Checked);else foreach(TreeNode child in e.Node.Nodes){child.Checked=e.Node.Checked;models.SetItemChecked((int)child.Tag,child.Checked);}}finally{syncingTree=false;}UpdateCounts();};
+            modelTree.AfterCheck+=(o,e)=>{if(syncingTree)return;syncingTree=true;try{if(e.Node.Tag is int)models.SetItemChecked((int)e.Node.Tag,e.Node.Checked);else foreach(TreeNode child in e.Node.Nodes){child.Checked=e.Node.Checked;models.SetItemChecked((int)child.Tag,child.Checked);}}finally{syncingTree=false;}MarkDirty();};
             // Allowing every model also raises the model limit to the full catalog size, so the
             // saved account does not ask for more models than its limit.
             allModels.Click+=(_,__)=>{for(int i=0;i<models.Items.Count;i++)models.SetItemChecked(i,true);quota.Value=AccessCatalog.Models.Length;SyncPermissionTree();MarkDirty();};
@@ -235,11 +236,11 @@ namespace TortaTra
         {
             // The current cell is cleared before rows are hidden, because a row holding the
             // current cell cannot be made invisible; it is restored only if its row is still
-            // shown.
+            // shown, and without reloading the editor, so unsaved edits and a new user stay.
             var oldCell=grid.CurrentCell;if(grid.CurrentCell!=null)grid.CurrentCell=null;
             foreach(DataGridViewRow row in grid.Rows)
             {var user=row.Tag as AccessUser;row.Visible=user==null||(user.Name+" "+user.Username).IndexOf(userSearch.Text.Trim(),StringComparison.OrdinalIgnoreCase)>=0;}
-            if(oldCell!=null&&oldCell.OwningRow.Visible)grid.CurrentCell=oldCell;grid.Invalidate();
+            if(oldCell!=null&&oldCell.OwningRow.Visible){restoringCell=true;grid.CurrentCell=oldCell;restoringCell=false;}grid.Invalidate();
         }
         void PaintUser(object sender,DataGridViewCellPaintingEventArgs e)
         {

@@ -62,9 +62,9 @@ namespace TortaTra {
   /// </summary>
   void RefreshRows(){grid.Rows.Clear();
    if(library!=null)foreach(var p in library.Files){
-    // SelectedIndex 0 means all brands; otherwise the brand text must match exactly
-    // (case-sensitive), unlike the case-insensitive tile matching on the home page.
-    if(brands.SelectedIndex>0&&brands.Text!=p.Brand)continue;
+    // SelectedIndex 0 means all brands; otherwise the brand text must match, ignoring case as the
+    // tile matching on the home page does.
+    if(brands.SelectedIndex>0&&!string.Equals(brands.Text,p.Brand,StringComparison.OrdinalIgnoreCase))continue;
     // Once an original is open, only patches that match it are listed; before that every patch for
     // the brand is shown as waiting.
     if(original!=null&&!p.Matches(original))continue;

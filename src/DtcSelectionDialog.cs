@@ -197,7 +197,7 @@ namespace TortaTra {
 			};
 			// Space toggles the current row the same way a click does. SuppressKeyPress keeps the
 			// grid from also handling the key itself.
-			grid.KeyDown += (sender, e) => { if (e.KeyCode != Keys.Space || grid.CurrentRow == null) return; var entry = (DtcEntry)grid.CurrentRow.Tag; if(!entry.CanDisable && !entry.CanRestore) return; if (!plan.Set(entry, plan.State(entry) == false)) MessageBox.Show(this, "ไม่สามารถคืนค่า ON ได้: ไม่มีออริที่ตรงกัน"); update(); e.Handled = true; e.SuppressKeyPress = true; };
+			grid.KeyDown += (sender, e) => { if (e.KeyCode != Keys.Space || grid.CurrentRow == null) return; var entry = (DtcEntry)grid.CurrentRow.Tag; if(entry.Code < 0 || (!entry.CanDisable && !entry.CanRestore)) return; if (!plan.Set(entry, plan.State(entry) == false)) MessageBox.Show(this, "ไม่สามารถคืนค่า ON ได้: ไม่มีออริที่ตรงกัน"); update(); e.Handled = true; e.SuppressKeyPress = true; };
 			// With no rows selected, only the count text changes and the plan is untouched.
 			// Entries that Set rejects are counted and reported after update has rewritten the
 			// count text, so the note is not overwritten.

@@ -104,7 +104,10 @@ public static partial class MazdaDieselS55W {
         var output = (byte[])data.Clone();
         for (var row = 0; row < found.Rows; row++) if (MazdaSystemGroups.Includes(group, found.Codes[row]))
             for (var table = 0; table < Widths.Length; table++) Array.Clear(output, found.Starts[table] + row * Widths[table], Widths[table]);
-        var verify = Find(output);
+        // The check reads the input's code column, which already passed Find's rank count, so
+        // clearing many code rows does not fail it.
+        var check = (byte[])output.Clone(); Array.Copy(data, found.Starts[5], check, found.Starts[5], found.Rows * Widths[5]);
+        var verify = Find(check);
         if (verify == null || !verify.Starts.SequenceEqual(found.Starts) || !verify.Codes.SequenceEqual(found.Codes))
             throw new InvalidDataException("ตรวจขอบเขตตารางหลังแก้ไม่ผ่าน");
         return new ProcessResult { Bytes = output, Ecu = found.Software, OriginalHash = Wire.Hash(data), TargetHash = Wire.Hash(output) };

@@ -83,6 +83,7 @@ namespace TortaTra
             var res = MazdaDpfProcessor.Process(data);
             var bytes = res.Bytes;
             var dtc = MazdaDieselS55W.Find(data);
+            if (dtc == null) throw new InvalidDataException("ไม่พบแม่แบบตาราง Mazda ดีเซลที่รองรับ");
             int[] w = { 1, 2, 2, 2, 2, 2 };
             for (int b = 0; b < Blocks.Length; b++)
             {

@@ -16,8 +16,8 @@ namespace TortaTra
                 BackColor=Color.FromArgb(30,36,44),ForeColor=Color.White,ReadOnly=readOnly,Text=text??""};
             Controls.Add(Editor);
             FlowLayoutPanel bar=new FlowLayoutPanel{Dock=DockStyle.Bottom,Height=54};
-            // BringToFront docks the button bar below the editor instead of over it.
-            Controls.Add(bar); bar.BringToFront();
+            // SendToBack docks the button bar first, so the fill editor takes only the space above it.
+            Controls.Add(bar); bar.SendToBack();
             Button copy=UI.Button(readOnly?"คัดลอก TEXT NEW":"วางจากคลิปบอร์ด",false);
             copy.Width=250; bar.Controls.Add(copy);
             Label lbl=new Label{AutoSize=true,ForeColor=Color.LightGray,Padding=new Padding(8,14,0,0)};
@@ -43,11 +43,11 @@ namespace TortaTra
             Text=title; Size=new Size(880,650); MinimumSize=new Size(650,450); StartPosition=FormStartPosition.CenterParent;
             panel=new MazdaTextPanel(text,readOnly); Controls.Add(panel);
             // Right-to-left flow puts the first added button, use, at the far right.
-            FlowLayoutPanel bar=new FlowLayoutPanel{Dock=DockStyle.Bottom,Height=56,FlowDirection=FlowDirection.RightToLeft}; Controls.Add(bar);bar.BringToFront();
+            FlowLayoutPanel bar=new FlowLayoutPanel{Dock=DockStyle.Bottom,Height=56,FlowDirection=FlowDirection.RightToLeft}; Controls.Add(bar);bar.SendToBack();
             Button use=UI.Button("ใช้ข้อความต้นฉบับ",true);use.Width=230;use.Click+=(s,e)=>{DialogResult=DialogResult.OK;};bar.Controls.Add(use);
             Button cancel=UI.Button("ยกเลิก",false);cancel.Click+=(s,e)=>{DialogResult=DialogResult.Cancel;};bar.Controls.Add(cancel);
-            // Brought to front last so the hint docks at the top above the text panel.
-            Label info=new Label{Text="วางข้อความ .abt ของกล่องนี้ทั้งหมด พร้อมรหัสแถวและ checksum",Dock=DockStyle.Top,Height=35};Controls.Add(info);info.BringToFront();
+            // Sent to back like the bar, so the hint docks at the top before the text panel fills the rest.
+            Label info=new Label{Text="วางข้อความ .abt ของกล่องนี้ทั้งหมด พร้อมรหัสแถวและ checksum",Dock=DockStyle.Top,Height=35};Controls.Add(info);info.SendToBack();
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Windows.Forms;
 using Xunit;
 
 namespace TortaTra.Tests
@@ -24,6 +25,18 @@ namespace TortaTra.Tests
             Assert.Equal(0, newIc.ReadBits(Feature("IC", 4, 36)));
             Assert.Equal(1, newIc.ReadBits(Feature("IC", 4, 25)));
             Assert.Equal(0, newSsu.ReadBits(Feature("SSU", 1, 1)));
+        }
+
+        [Fact]
+        public void TextEditorsDockBesideTheirButtonBars()
+        {
+            using (var dialog = new MazdaTextDialog("IC", Samples.Ic(), false))
+            {
+                dialog.PerformLayout();
+                var panel = dialog.Controls.OfType<MazdaTextPanel>().Single();
+                Assert.All(dialog.Controls.Cast<Control>().Where(c => c != panel), c => Assert.False(c.Bounds.IntersectsWith(panel.Bounds)));
+                Assert.All(panel.Controls.Cast<Control>().Where(c => c != panel.Editor), c => Assert.False(c.Bounds.IntersectsWith(panel.Editor.Bounds)));
+            }
         }
 
         [Fact]
@@ -69,6 +82,13 @@ namespace TortaTra.Tests
             Assert.True(rows > 0);
             Assert.Equal(expected, result.Bytes);
             Assert.Equal(found.Codes, MazdaDieselS55W.Find(result.Bytes).Codes);
+            // A file that already has most rows off still takes a group, though the cleared rows leave under a third.
+            var sparse = (byte[])data.Clone(); int kept = 0;
+            for (int row = 0; row < found.Rows; row++)
+                if (!MazdaSystemGroups.Includes("ALL", found.Codes[row]) && ++kept >= found.Rows / 3) for (int t = 0; t < 6; t++) Array.Clear(sparse, found.Starts[t] + row * widths[t], widths[t]);
+            Assert.NotNull(MazdaDieselS55W.Find(sparse));
+            byte[] off = MazdaDieselS55W.Process(sparse, "ALL").Bytes;
+            Assert.All(Enumerable.Range(0, found.Rows).Where(row => MazdaSystemGroups.Includes("ALL", found.Codes[row])), row => Assert.Equal(0, off[found.Starts[5] + row * 2] | off[found.Starts[5] + row * 2 + 1]));
         }
 
         [Fact]

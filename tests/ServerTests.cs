@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using TortaTra.StandIn;
 using Xunit;
 
@@ -59,6 +61,34 @@ namespace TortaTra.Tests
             Wire.Logout(admin);
             Assert.Throws<IOException>(() => Wire.Admin(admin, new AccessCommand { Action = "list" }));
             Assert.Throws<IOException>(() => Wire.Login(url, "boss", "wrong-pass"));
+        }
+
+        [Fact]
+        public void AdminWindowKeepsUnsavedEditsWhileTheUserListIsSearched()
+        {
+            var context = SynchronizationContext.Current;
+            using (var window = new AdminWindow(Key()))
+            {
+                Func<string, object> field = name => typeof(AdminWindow).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window);
+                var posted = new PostedWork();
+                SynchronizationContext.SetSynchronizationContext(posted);
+                typeof(AdminWindow).GetMethod("Run", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(window, new object[] { new AccessCommand { Action = "list" } });
+                posted.RunOne();
+                var name = (TextBox)field("name");
+                Assert.Equal("boss", name.Text);
+                name.Text = "boss shop";
+                ((TextBox)field("userSearch")).Text = "bo";
+                Assert.Equal("boss shop", name.Text);
+            }
+            SynchronizationContext.SetSynchronizationContext(context);
+        }
+
+        /// <summary>Runs the reply that a BackgroundWorker posts back on the test's own thread, as a window's message loop does.</summary>
+        sealed class PostedWork : SynchronizationContext
+        {
+            readonly System.Collections.Concurrent.BlockingCollection<Action> queue = new System.Collections.Concurrent.BlockingCollection<Action>();
+            public override void Post(SendOrPostCallback callback, object state) { queue.Add(() => callback(state)); }
+            public void RunOne() { Action work; if (queue.TryTake(out work, 30000)) work(); }
         }
 
         [Fact]

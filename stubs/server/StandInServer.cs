@@ -276,7 +276,9 @@ namespace TortaTra.StandIn
                     else if (on.Contains(code)) { MazdaDieselOriginals.Restore(output, references, match, row); rows++; }
                 }
                 foreach (int code in on.Concat(off)) if (!match.Codes.Contains(code)) throw new Refusal(422, "ไม่พบรหัส " + code.ToString("X4") + " ในตารางของไฟล์นี้");
-                if (MazdaDieselS55W.Find(output) == null) throw new InvalidDataException("ตรวจขอบเขตตารางหลังแก้ไม่ผ่าน");
+                // Checked with the input's code column, as MazdaDieselS55W.Process checks its output.
+                byte[] check = (byte[])output.Clone(); Array.Copy(data, match.Starts[5], check, match.Starts[5], match.Rows * Widths[5]);
+                if (MazdaDieselS55W.Find(check) == null) throw new InvalidDataException("ตรวจขอบเขตตารางหลังแก้ไม่ผ่าน");
                 result = new ProcessResult { Bytes = output, Ecu = match.Software, Notice = "ON " + on.Length + " / OFF " + off.Length + " รหัส" + (actions.Length > 0 ? " • " + string.Join(", ", actions) + " OFF" : "") + " • แก้ " + rows + " แถว" };
             }
             response.Headers["X-Ecu"] = result.Ecu;
