@@ -68,6 +68,7 @@ namespace TortaTra.Tests
         {
             var context = SynchronizationContext.Current;
             using (var window = new AdminWindow(Key()))
+            try
             {
                 Func<string, object> field = name => typeof(AdminWindow).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window);
                 var posted = new PostedWork();
@@ -80,7 +81,7 @@ namespace TortaTra.Tests
                 ((TextBox)field("userSearch")).Text = "bo";
                 Assert.Equal("boss shop", name.Text);
             }
-            SynchronizationContext.SetSynchronizationContext(context);
+            finally { SynchronizationContext.SetSynchronizationContext(context); }
         }
 
         /// <summary>Runs the reply that a BackgroundWorker posts back on the test's own thread, as a window's message loop does.</summary>
