@@ -1,11 +1,11 @@
 #!/usr/bin/env python3
 # Writes a 0x3C0000-byte zero-filled sample laid out like a Mazda diesel file: the six tables of the
-# first factory reference in src/TELNOLIN_ORIGINAL_MAPS_CLIENT.next.cs, each at its Starts offset.
+# first factory reference in src/MazdaDieselOriginals.cs, each at its Starts offset.
 # Usage: python3 examples/make-mazda-sample.py OUT.bin
 import base64, os, re, sys
 
 if len(sys.argv) != 2: sys.exit("usage: python3 examples/make-mazda-sample.py OUT.bin")
-source = os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "src", "TELNOLIN_ORIGINAL_MAPS_CLIENT.next.cs")
+source = os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "src", "MazdaDieselOriginals.cs")
 text = open(source, encoding="utf-8").read()
 block = text[text.index("new Reference {"):]
 block = block[:block.index("}}")]
