@@ -46,8 +46,8 @@ namespace TortaTra
             var connect = UI.Button("เชื่อมต่อ / รีเฟรช");
             var add = UI.Button("＋ เพิ่มผู้ใช้"); var save = UI.Button("บันทึกสิทธิ์", true);
             var pass = UI.Button("Username / Password"); var delete = UI.Button("ลบผู้ใช้"); var extend = UI.Button("ต่ออายุสมาชิก");
-            var fresh = UI.Button("ใช้สถานะบริการ");
-            BuildControlCenter(connect,add,save,pass,delete,extend,fresh);
+            var applyMaintenance = UI.Button("ใช้สถานะบริการ");
+            BuildControlCenter(connect,add,save,pass,delete,extend,applyMaintenance);
             // Loading an account sets loadingAccount so the change events raised by filling the
             // controls do not mark the form dirty; SetClean then resets the unsaved marker for the
             // newly shown account.
@@ -79,9 +79,9 @@ namespace TortaTra
                 // A superadmin's username cannot be edited here, only the password. Passwords
                 // shorter than 8 characters are refused before the dialog closes, and MaxLength
                 // caps them at 128.
-                pass.Click += (_, __) => { if (selectedId == null) return; var u = state.Users.FirstOrDefault(x => x.Id == selectedId); if (u==null) return; using (var dialog=new Form{Text="ตั้งค่า Username / Password",Size=new Size(480,320),StartPosition=FormStartPosition.CenterParent,BackColor=UI.Bg,ForeColor=UI.Text}) { var panel=new TableLayoutPanel{Dock=DockStyle.Fill,Padding=new Padding(20),RowCount=5,ColumnCount=1}; panel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));foreach(var h in new[]{30,40,30,40,55}) panel.RowStyles.Add(new RowStyle(SizeType.Absolute,h)); var userBox=UI.Input(); userBox.Text=u.Username ?? "";userBox.ReadOnly=u.IsSuperAdmin; var passBox=UI.Input();passBox.UseSystemPasswordChar=true;passBox.MaxLength=128; panel.Controls.Add(UI.Label("Username"));panel.Controls.Add(userBox);panel.Controls.Add(UI.Label("Password ใหม่ (8–128 ตัว)"));panel.Controls.Add(passBox);var apply=UI.Button("บันทึก",true);apply.Click+=(i,m)=>{if(passBox.Text.Length<8){MessageBox.Show(dialog,"Password อย่างน้อย 8 ตัว");return;}dialog.DialogResult=DialogResult.OK;};panel.Controls.Add(apply);dialog.Controls.Add(panel); if (dialog.ShowDialog(this)==DialogResult.OK) Run(new AccessCommand{Action="credentials",Id=selectedId,Username=userBox.Text,Password=passBox.Text}); passBox.Clear(); } };
+                pass.Click += (_, __) => { if (selectedId == null) return; var u = state.Users.FirstOrDefault(x => x.Id == selectedId); if (u==null) return; using (var dialog=new Form{Text="ตั้งค่า Username / Password",Size=new Size(480,320),StartPosition=FormStartPosition.CenterParent,BackColor=UI.Bg,ForeColor=UI.Text}) { var panel=new TableLayoutPanel{Dock=DockStyle.Fill,Padding=new Padding(20),RowCount=5,ColumnCount=1}; panel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));foreach(var h in new[]{30,40,30,40,55}) panel.RowStyles.Add(new RowStyle(SizeType.Absolute,h)); var userBox=UI.Input(); userBox.Text=u.Username ?? "";userBox.ReadOnly=u.IsSuperAdmin; var passBox=UI.Input();passBox.UseSystemPasswordChar=true;passBox.MaxLength=128; panel.Controls.Add(UI.Label("Username"));panel.Controls.Add(userBox);panel.Controls.Add(UI.Label("Password ใหม่ (8–128 ตัว)"));panel.Controls.Add(passBox);var apply=UI.Button("บันทึก",true);apply.Click+=(s,e)=>{if(passBox.Text.Length<8){MessageBox.Show(dialog,"Password อย่างน้อย 8 ตัว");return;}dialog.DialogResult=DialogResult.OK;};panel.Controls.Add(apply);dialog.Controls.Add(panel); if (dialog.ShowDialog(this)==DialogResult.OK) Run(new AccessCommand{Action="credentials",Id=selectedId,Username=userBox.Text,Password=passBox.Text}); passBox.Clear(); } };
                 delete.Click += (_, __) => { if (selectedId != null && MessageBox.Show(this, "ลบบัญชี " + name.Text + " และเพิกถอนสิทธิ์ทั้งหมด?", "ลบผู้ใช้", MessageBoxButtons.YesNo) == DialogResult.Yes) Run(new AccessCommand { Action = "delete", Id = selectedId }); };
-                fresh.Click += (_, __) => Run(new AccessCommand { Action = "maintenance", Maintenance = maintenance.Checked });
+                applyMaintenance.Click += (_, __) => Run(new AccessCommand { Action = "maintenance", Maintenance = maintenance.Checked });
             if (sessionMode) { url.ReadOnly = true; key.Visible = false; Shown += (_,__)=>Run(new AccessCommand { Action = "list" }); }
         }
         void Run(AccessCommand cmd)
@@ -146,18 +146,14 @@ namespace TortaTra
                         var export = UI.Button("ส่งออก Client XML", true); export.Dock = DockStyle.Bottom;
                         // The exported file pairs the connection URL used for this request with
                         // the new user's key, not the admin key.
-                        export.Click += (___, ____) => { using (var d = new SaveFileDialog { Filter = "XML|*.xml", FileName = "client-server.xml" }) if (d.ShowDialog(dialog) == DialogResult.OK) new ConnectionSettings { Url = connection.Url, ApiKey = token.Text }.Save(d.FileName); };
+                        export.Click += (_, __) => { using (var d = new SaveFileDialog { Filter = "XML|*.xml", FileName = "client-server.xml" }) if (d.ShowDialog(dialog) == DialogResult.OK) new ConnectionSettings { Url = connection.Url, ApiKey = token.Text }.Save(d.FileName); };
                         dialog.Controls.Add(message); dialog.Controls.Add(token); dialog.Controls.Add(export); dialog.ShowDialog(this);
                     } state.IssuedKey = null;
                 }
             };
             worker.RunWorkerAsync();
         }
-        /// <summary>
-        /// The parameter names differ from the names the constructor uses for these buttons: the
-        /// second argument is the add button and the last is the service-state button.
-        /// </summary>
-        void BuildControlCenter(Button refresh,Button fresh,Button save,Button rotate,Button delete,Button extend,Button pause)
+        void BuildControlCenter(Button connect,Button add,Button save,Button pass,Button delete,Button extend,Button applyMaintenance)
         {
             Text="TORTATRA / CONTROL CENTER";Icon=Icon.ExtractAssociatedIcon(Application.ExecutablePath);
             center=new CenterShell("จัดการผู้ใช้และสิทธิ์","จัดการบัญชีผู้ใช้ การอนุญาตรุ่นรถ และฟังก์ชันการใช้งาน",true);Controls.Add(center);
@@ -166,7 +162,7 @@ namespace TortaTra
             var page=CenterUI.Table(2,1);page.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,258));page.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));body.Controls.Add(page);
             body.Resize+=(_,__)=>page.ColumnStyles[0].Width=body.Width<900?210:258;
             var users=CenterUI.Table(1,3);users.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));users.RowStyles.Add(new RowStyle(SizeType.Absolute,42));users.RowStyles.Add(new RowStyle(SizeType.Absolute,36));users.RowStyles.Add(new RowStyle(SizeType.Percent,100));
-            CenterUI.ButtonFit(fresh);users.Controls.Add(fresh,0,0);
+            CenterUI.ButtonFit(add);users.Controls.Add(add,0,0);
             userSearch.Text="";CenterUI.Cue(userSearch,"ค้นหาผู้ใช้ / ชื่อร้าน");CenterUI.Cue(modelSearch,"ค้นหารุ่น / ยี่ห้อ");
             userSearch.AccessibleName="ค้นหาผู้ใช้ / ชื่อร้าน";
             users.Controls.Add(userSearch,0,1);userSearch.TextChanged+=(_,__)=>RefreshUserFilter();
@@ -179,7 +175,7 @@ namespace TortaTra
             var detail=CenterUI.Table(1,4);detail.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));detail.RowStyles.Add(new RowStyle(SizeType.Absolute,183));detail.RowStyles.Add(new RowStyle(SizeType.Percent,100));detail.RowStyles.Add(new RowStyle(SizeType.Absolute,62));detail.RowStyles.Add(new RowStyle(SizeType.Absolute,32));page.Controls.Add(detail,1,0);
             var account=CenterUI.Table(4,4);foreach(int p in new[]{38,19,21,22})account.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,p));foreach(int h in new[]{24,38,24,40})account.RowStyles.Add(new RowStyle(SizeType.Absolute,h));
             account.Controls.Add(UI.Label("ชื่อผู้ใช้ / ร้านค้า"),0,0);account.Controls.Add(UI.Label("เปิดใช้งานบัญชี"),1,0);name.Dock=DockStyle.Fill;account.Controls.Add(name,0,1);
-            enabled.Text="เปิดใช้งาน";enabled.ForeColor=UI.Accent;account.Controls.Add(enabled,1,1);CenterUI.ButtonFit(rotate);CenterUI.ButtonFit(delete);account.Controls.Add(rotate,2,1);account.Controls.Add(delete,3,1);
+            enabled.Text="เปิดใช้งาน";enabled.ForeColor=UI.Accent;account.Controls.Add(enabled,1,1);CenterUI.ButtonFit(pass);CenterUI.ButtonFit(delete);account.Controls.Add(pass,2,1);account.Controls.Add(delete,3,1);
             account.Controls.Add(UI.Label("วันหมดอายุ · เวลาท้องถิ่น"),0,2);account.Controls.Add(UI.Label("จำนวนรุ่นสูงสุด"),1,2);account.Controls.Add(UI.Label("ต่ออายุสมาชิก"),2,2);
             expiry.Dock=DockStyle.Fill;expiry.CustomFormat="dd MMM yyyy HH:mm";account.Controls.Add(expiry,0,3);quota.Dock=DockStyle.Fill;account.Controls.Add(quota,1,3);
             var extendLayout=CenterUI.Table(2,1);extendLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,45));extendLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,55));term.Dock=DockStyle.Fill;unit.Dock=DockStyle.Fill;unit.Items.AddRange(new object[]{"วัน","เดือน","ปี"});unit.SelectedIndex=0;
@@ -213,7 +209,7 @@ namespace TortaTra
             counts.ForeColor=UI.Accent;counts.AutoSize=false;actions.Controls.Add(counts,0,0);
             var discard=UI.Button("ยกเลิกการแก้ไข",false);CenterUI.ButtonFit(discard);CenterUI.ButtonFit(save);discard.Click+=(_,__)=>Run(new AccessCommand { Action = "list" });actions.Controls.Add(discard,1,0);actions.Controls.Add(save,2,0);detail.Controls.Add(actions,0,2);
             status.AutoSize=false;status.AutoEllipsis=true;status.Font=new Font("Segoe UI",9);detail.Controls.Add(status,0,3);
-            refresh.Size=new Size(190,40);refresh.Anchor=AnchorStyles.Top|AnchorStyles.Right;refresh.Location=new Point(center.Header.Width-200,20);center.Header.Controls.Add(refresh);center.Header.Resize+=(_,__)=>refresh.Left=center.Header.Width-refresh.Width-10;center.Header.Padding=new Padding(0,0,200,0);
+            connect.Size=new Size(190,40);connect.Anchor=AnchorStyles.Top|AnchorStyles.Right;connect.Location=new Point(center.Header.Width-200,20);center.Header.Controls.Add(connect);center.Header.Resize+=(_,__)=>connect.Left=center.Header.Width-connect.Width-10;center.Header.Padding=new Padding(0,0,200,0);
             audit.BackColor=UI.Panel;audit.ForeColor=UI.Muted;audit.BorderStyle=BorderStyle.None;
             center.HistoryNav.Click+=(_,__)=>CenterUI.Dialog(this,"ประวัติการจัดการ",audit);
             // url and key are shared controls that are moved into the dialog for its lifetime,
@@ -221,7 +217,7 @@ namespace TortaTra
             center.ConnectNav.Click+=(_,__)=>{var form=CenterUI.Table(1,5);form.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));foreach(int h in new[]{28,40,28,40,46})form.RowStyles.Add(new RowStyle(SizeType.Absolute,h));form.Controls.Add(UI.Label("URL Server"));form.Controls.Add(url);form.Controls.Add(UI.Label(sessionMode?"ใช้บัญชีแอดมินที่เข้าสู่ระบบอยู่":"คีย์ Admin"));form.Controls.Add(key);CenterUI.Dialog(this,"การเชื่อมต่อ",form);form.Controls.Remove(url);form.Controls.Remove(key);};
             // Same move-and-remove pattern, so the maintenance checkbox keeps its state between
             // dialogs.
-            center.ServiceNav.Click+=(_,__)=>{var service=CenterUI.Table(1,2);service.Controls.Add(maintenance);CenterUI.ButtonFit(pause);service.Controls.Add(pause);CenterUI.Dialog(this,"สถานะบริการ",service);service.Controls.Remove(maintenance);service.Controls.Remove(pause);};
+            center.ServiceNav.Click+=(_,__)=>{var service=CenterUI.Table(1,2);service.Controls.Add(maintenance);CenterUI.ButtonFit(applyMaintenance);service.Controls.Add(applyMaintenance);CenterUI.Dialog(this,"สถานะบริการ",service);service.Controls.Remove(maintenance);service.Controls.Remove(applyMaintenance);};
             center.ServerNav.Click+=(_,__)=>{if(Owner!=null&&Owner.GetType().Name=="ServerWindow")Close();else MessageBox.Show(this,"เปิด TORTATRA SERVER บนเครื่อง SERVER DONGLE เพื่อควบคุมการรับไฟล์\nหน้านี้จัดการผู้ใช้และพักบริการผ่าน Server ที่เชื่อมต่ออยู่","ควบคุม Server");};
             center.UsersNav.Click+=(_,__)=>userSearch.Focus();
             // ItemCheck fires before the checked state changes, so the counts are updated after a
