@@ -17,7 +17,7 @@ namespace TortaTra
             /// Before, After and Anchor arrive as Base64 text; malformed input throws
             /// FormatException here.
             /// </summary>
-            public Block(int s,string a,string b,int o,string anchor,int[] patch){Start=s;Before=Convert.FromBase64String(a);After=Convert.FromBase64String(b);AnchorOffset=o;Anchor=Convert.FromBase64String(anchor);Patch=patch;}
+            public Block(int start,string before,string after,int anchorOffset,string anchor,int[] patch){Start=start;Before=Convert.FromBase64String(before);After=Convert.FromBase64String(after);AnchorOffset=anchorOffset;Anchor=Convert.FromBase64String(anchor);Patch=patch;}
         }
     }
 }

@@ -13,14 +13,14 @@ namespace TortaTra
 
             public Block() { }
 
-            public Block(int s, string a, string b, int o, string anchor, int[] patch)
+            public Block(int start, string before, string after, int anchorOffset, string anchor, int[] patch)
             {
-                Start = s;
+                Start = start;
                 // Convert.FromBase64String throws FormatException on malformed text, so one bad
                 // string fails the whole Block at construction.
-                Before = Convert.FromBase64String(a);
-                After = Convert.FromBase64String(b);
-                AnchorOffset = o;
+                Before = Convert.FromBase64String(before);
+                After = Convert.FromBase64String(after);
+                AnchorOffset = anchorOffset;
                 Anchor = Convert.FromBase64String(anchor);
                 // Stores the caller's array itself, so later changes to that array show through
                 // Patch.
@@ -78,21 +78,21 @@ namespace TortaTra
         {
             if (MazdaHRemapProfile.MapsMatch(data)) return MazdaHRemapProfile.Process(data);
             if (MazdaERemapProfile.MapsMatch(data)) return MazdaERemapProfile.Process(data);
-            var off = Locate(data);
-            if (off == null) return MazdaRemapTransfer.Process(data);
-            var res = MazdaDpfProcessor.Process(data);
-            var bytes = res.Bytes;
+            var offsets = Locate(data);
+            if (offsets == null) return MazdaRemapTransfer.Process(data);
+            var result = MazdaDpfProcessor.Process(data);
+            var bytes = result.Bytes;
             var dtc = MazdaDieselS55W.Find(data);
             if (dtc == null) throw new InvalidDataException("ไม่พบแม่แบบตาราง Mazda ดีเซลที่รองรับ");
-            int[] w = { 1, 2, 2, 2, 2, 2 };
+            int[] widths = { 1, 2, 2, 2, 2, 2 };
             for (int b = 0; b < Blocks.Length; b++)
             {
                 for (int i = 0; i < 6; i++)
-                    if (off[b] < dtc.Starts[i] + dtc.Rows * w[i] && off[b] + Blocks[b].Before.Length > dtc.Starts[i]) throw new InvalidDataException("ขอบเขต REMAP ทับตาราง DTC");
-                foreach (int k in Blocks[b].Patch) bytes[off[b] + k] = Blocks[b].After[k];
+                    if (offsets[b] < dtc.Starts[i] + dtc.Rows * widths[i] && offsets[b] + Blocks[b].Before.Length > dtc.Starts[i]) throw new InvalidDataException("ขอบเขต REMAP ทับตาราง DTC");
+                foreach (int k in Blocks[b].Patch) bytes[offsets[b] + k] = Blocks[b].After[k];
             }
-            int[] re = Locate(bytes); if (re == null || !re.SequenceEqual(off) || MazdaDieselS55W.Find(bytes) == null || !MazdaDpfProcessor.MapsMatch(bytes)) throw new InvalidDataException("ตรวจผล REMAP ไม่ผ่าน");
-            res.TargetHash = Wire.Hash(bytes); return res;
+            int[] verified = Locate(bytes); if (verified == null || !verified.SequenceEqual(offsets) || MazdaDieselS55W.Find(bytes) == null || !MazdaDpfProcessor.MapsMatch(bytes)) throw new InvalidDataException("ตรวจผล REMAP ไม่ผ่าน");
+            result.TargetHash = Wire.Hash(bytes); return result;
         }
     }
 }
