@@ -201,7 +201,7 @@ namespace TortaTra
         public MetadataDialog(string path)
         {
             Text = "TORTATRA / เพิ่มไฟล์เข้าคลัง";
-            Icon = System.Drawing.Icon.ExtractAssociatedIcon(Application.ExecutablePath);
+            Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
             Size = new Size(680, 650); MinimumSize = Size;
             StartPosition = FormStartPosition.CenterParent; BackColor = UI.Bg; ForeColor = UI.Text; Font = new Font("Segoe UI", 10);
             AutoScaleMode = AutoScaleMode.Dpi;

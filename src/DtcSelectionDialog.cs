@@ -11,7 +11,7 @@ namespace TortaTra {
 		public DtcSelectionDialog(DtcCatalog catalog, string preset = null, bool selectionOnly = false, int[] seedOn = null, int[] seedOff = null) {
 			Text = "TORTATRA / DTC CONTROL"; Size = new Size(1160, 820); MinimumSize = new Size(760, 480);
 			StartPosition = FormStartPosition.CenterParent; BackColor = UI.Bg; ForeColor = UI.Text; Font = new Font("Segoe UI", 11.0f);
-			bool nissan = (catalog.Family == "NISSAN-HITACHI-H70582");
+			bool nissan = catalog.Family == "NISSAN-HITACHI-H70582";
 			Func<int,string,bool> includes = (c,g) => nissan ? Sid209Groups.NissanIncludes(c,g) : Sid209Groups.Includes(c,g);
 			Func<string,string> presetLabel = g => nissan ? (g == "ALL" ? "CAT + O2 + EGR OFF" : g + " OFF") : (g == "BOTH" ? "EGR + GLOW PLUG OFF" : g == "GLOWPLUG" ? "GLOW PLUG DTC OFF" : g + " OFF");
 			var plan = new DtcTogglePlan();
@@ -134,8 +134,8 @@ namespace TortaTra {
 				on.Enabled = false; on.ForeColor = UI.Muted;
 				// Preset families drop the help note, and the preset button panel takes its row 2.
 				layout.Controls.Remove(note); note.Dispose();
-				var presets = new FlowLayoutPanel { Dock = DockStyle.Fill }; var fixture = nissan ? new string[] { "CAT", "O2", "EGR", "ALL" } : new string[] { "EGR", "GLOWPLUG", "BOTH" };
-				foreach (var group in fixture) {
+				var presets = new FlowLayoutPanel { Dock = DockStyle.Fill }; var groups = nissan ? new string[] { "CAT", "O2", "EGR", "ALL" } : new string[] { "EGR", "GLOWPLUG", "BOTH" };
+				foreach (var group in groups) {
 					string choice = group; var button = UI.Button(presetLabel(group), false); button.Name = (nissan ? "NissanPreset" : "Sid209Preset") + group; button.Width = 240; button.Height = 52; presetButtons.Add(group, button);
 					// After the preset marks every matching entry OFF, the whole grid is rebuilt
 					// through refresh. The current search filter is applied again and the

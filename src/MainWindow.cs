@@ -469,7 +469,7 @@ public class MainWindow : Form
             form.Result.Ecu = ecu;
             // A null or empty Notes value leaves a leading space, which Trim removes, giving "|
             // Patch: stage".
-            form.Result.Notes = ((form.Result.Notes + " | Patch: " + stage).Trim());
+            form.Result.Notes = (form.Result.Notes + " | Patch: " + stage).Trim();
             store.Import(path, form.Result);
             RefreshBrands(); RefreshRows();
             status.Text = "เพิ่มแพตช์เข้าคลังแล้ว: " + Path.GetFileName(path);

@@ -23,7 +23,7 @@ namespace TortaTra
         /// <summary>
         /// Inverse of Number for block and row: Key(4,25) gives "G4H9".
         /// </summary>
-        static string Key(int block,int row){ char h=(char)('G'+block/16); return h+((block%16).ToString("X"))+((char)('G'+row/16))+((row%16).ToString("X")); }
+        static string Key(int block,int row){ return (char)('G'+block/16)+(block%16).ToString("X")+(char)('G'+row/16)+(row%16).ToString("X"); }
         int Check(string key, byte[] bytes)
         {
             // The decimal digits of each number are re-read as hex, so block 16 adds 0x16 = 22,

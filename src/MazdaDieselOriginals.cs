@@ -138,8 +138,7 @@ namespace TortaTra
         /// </summary>
         private static bool Compatible(byte[] data, Reference r)
         {
-            // The fixed count 6 must match the lengths of Widths, Starts and Tables.
-            for (int t = 0; t < 6; t++) for (int row = 0; row < r.Rows; row++)
+            for (int t = 0; t < Widths.Length; t++) for (int row = 0; row < r.Rows; row++)
             {
                 // Both flags start true and are ANDed over the row's bytes. Each one stays true
                 // only if it holds for every byte of the row.
@@ -175,7 +174,7 @@ namespace TortaTra
             {
                 // Gathers the row's slice from each of the six tables in Widths order, giving 1 +
                 // 2 × 5 = 11 bytes. Restore writes them back in this same order.
-                var cur = Enumerable.Range(0, 6).SelectMany(t => r.Tables[t].Skip(row * Widths[t]).Take(Widths[t])).ToArray();
+                var cur = Enumerable.Range(0, Widths.Length).SelectMany(t => r.Tables[t].Skip(row * Widths[t]).Take(Widths[t])).ToArray();
                 // Bytes 0–8 come from tables 0–4 and bytes 9–10 from table 5. If the reference
                 // itself has the first part all zero, or both table-5 bytes zero, it holds no
                 // usable original for this row, and nothing is restored from any reference.
@@ -215,7 +214,7 @@ namespace TortaTra
             // p walks v in the same table-then-byte order in which Values built it, so the two
             // loops must stay in step. The offsets use m.Starts, which Find required to equal each
             // reference's Starts.
-            for (int t = 0; t < 6; t++) for (int b = 0; b < Widths[t]; b++) output[m.Starts[t] + row * Widths[t] + b] = v[p++];
+            for (int t = 0; t < Widths.Length; t++) for (int b = 0; b < Widths[t]; b++) output[m.Starts[t] + row * Widths[t] + b] = v[p++];
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -19,8 +20,8 @@ public static partial class MazdaDieselS55W {
     /// </summary>
     static MazdaDieselS55W() {
         Widths = new[] { 1, 2, 2, 2, 2, 2 };
-        var layouts = new System.Collections.Generic.List<Layout>();
-        var templates = new System.Collections.Generic.List<Template>();
+        var layouts = new List<Layout>();
+        var templates = new List<Template>();
         foreach (var reference in MazdaDieselOriginals.References) {
             var index = layouts.FindIndex(l => l.Starts.SequenceEqual(reference.Starts));
             if (index < 0) {
@@ -41,7 +42,7 @@ public static partial class MazdaDieselS55W {
     }
     static MazdaDieselMatch FindErased3793(byte[] data) {
         var layout = Layouts[0];
-        for (var table = 0; table < 6; table++) for (var row = 0; row < layout.Rows; row++) {
+        for (var table = 0; table < Widths.Length; table++) for (var row = 0; row < layout.Rows; row++) {
             var residual = true;
             var zero = true;
             for (var byteIndex = 0; byteIndex < Widths[table]; byteIndex++) {
@@ -52,7 +53,7 @@ public static partial class MazdaDieselS55W {
             if (!residual && !zero) return null;
         }
         var normalized = (byte[])data.Clone();
-        for (var table = 0; table < 6; table++) Array.Clear(normalized, layout.Starts[table], layout.Rows * Widths[table]);
+        for (var table = 0; table < Widths.Length; table++) Array.Clear(normalized, layout.Starts[table], layout.Rows * Widths[table]);
         if (!MazdaDpfProcessor.Normalize3793(normalized)) return null;
         if (Wire.Hash(normalized) != "4c83830d53391cd5800a2b5db0bc32fad2735d04c42773863e30460f4bfa6d6e") return null;
         return new MazdaDieselMatch {
@@ -87,7 +88,7 @@ public static partial class MazdaDieselS55W {
             chosen = l;
         }
         if (chosen == null) return FindErased3793(data);
-        var match = System.Text.RegularExpressions.Regex.Match(Encoding.ASCII.GetString(data), @"S[A-Z0-9]{3}-188K2-[A-Z]");
+        var match = Regex.Match(Encoding.ASCII.GetString(data), @"S[A-Z0-9]{3}-188K2-[A-Z]");
         return new MazdaDieselMatch { Rows = chosen.Rows, Starts = (int[])chosen.Starts.Clone(),
             Codes = (int[])chosen.Codes.Clone(), Software = match.Success ? match.Value : "Mazda SKYACTIV-D / matched table structure" };
     }

@@ -35,7 +35,7 @@ public sealed class MazdaFunctionDialog:Form
   }catch(Exception ex){MessageBox.Show(this,ex.Message,"เปิดไฟล์ "+module,MessageBoxButtons.OK,MessageBoxIcon.Warning);}
  }
 }
-static string FeatureTitle(MazdaFeature f){string[] lines=f.Description.Split('\n');return lines[0];}
+static string FeatureTitle(MazdaFeature f){return f.Description.Split('\n')[0];}
  /// <summary>
  /// The value is padded to the feature width, so 1 with Width 3 becomes "001". A label is appended
  /// only when the description has "001 - text" at its start or after a ';' or line break.

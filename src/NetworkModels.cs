@@ -133,7 +133,7 @@ namespace TortaTra
 
         public static string Hash(byte[] b)
         {
-            using (var sha = System.Security.Cryptography.SHA256.Create())
+            using (var sha = SHA256.Create())
                 return BitConverter.ToString(sha.ComputeHash(b)).Replace("-", "").ToLowerInvariant();
         }
 

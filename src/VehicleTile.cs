@@ -61,7 +61,7 @@ public class VehicleTile : Button {
         using(Pen pen=new Pen(Color.FromArgb(55,UI.Accent)))g.DrawLine(pen,18,Height-39,Width-18,Height-39);
         // FooterOverride replaces the file-count text only while enabled; a disabled tile always
         // shows the empty-library text.
-        using(Font f=new Font("Segoe UI",small?7.5f:8.5f))TextRenderer.DrawText(g,this.Enabled?(FooterOverride??("พร้อมใช้งาน • "+PatchCount+" ตัวเลือก")):"ยังไม่มีไฟล์ในคลัง",f,new Rectangle(10,Height-36,Width-20,32),this.Enabled?UI.Accent:UI.Muted,TextFormatFlags.HorizontalCenter|TextFormatFlags.VerticalCenter|TextFormatFlags.WordBreak|TextFormatFlags.EndEllipsis);
+        using(Font f=new Font("Segoe UI",small?7.5f:8.5f))TextRenderer.DrawText(g,Enabled?(FooterOverride??("พร้อมใช้งาน • "+PatchCount+" ตัวเลือก")):"ยังไม่มีไฟล์ในคลัง",f,new Rectangle(10,Height-36,Width-20,32),Enabled?UI.Accent:UI.Muted,TextFormatFlags.HorizontalCenter|TextFormatFlags.VerticalCenter|TextFormatFlags.WordBreak|TextFormatFlags.EndEllipsis);
         if(Focused) ControlPaint.DrawFocusRectangle(g,new Rectangle(8,8,Width-16,Height-16),UI.Accent,UI.Bg);
     }
     Color BrandColor(){
@@ -77,7 +77,7 @@ public class VehicleTile : Button {
         Color hi=Color.FromArgb(250,251,245), lo=Color.FromArgb(106,112,117);
         using(LinearGradientBrush brush=new LinearGradientBrush(new Rectangle(0,0,160,110),hi,lo,90f))
         using(Pen pen=new Pen(brush,5.0f)) {
-        pen.LineJoin=LineJoin.Round; pen.StartCap=pen.EndCap=System.Drawing.Drawing2D.LineCap.Round;
+        pen.LineJoin=LineJoin.Round; pen.StartCap=pen.EndCap=LineCap.Round;
         // InterpolationColors overrides the two-colour hi/lo gradient, so those colours only
         // decide the brush's start and end.
         brush.InterpolationColors=new ColorBlend{Positions=new[]{0f,.35f,.52f,.70f,1f},
