@@ -1,4 +1,4 @@
-// STAND-IN: the Mazda REMAP / DPF calibration maps are not in the first commit and no source here
+// STAND-IN: the Mazda REMAP / DPF calibration maps are not in the project and no source here
 // can supply them. The map data below is left empty and the map-dependent members match nothing:
 // every REMAP or DPF run on a file is refused with an InvalidDataException, as the code's own
 // refusals are. Replace this file with the real map tables to enable those jobs.

@@ -3,7 +3,7 @@
 // the X- headers, errors as a non-2xx status with a plain text body) on http://localhost:8787/.
 // Accounts, sessions and the history live in memory only; the first super admin and the admin key
 // come from the command line. The ECU routes hand on to the project's own Mazda diesel tables,
-// the only ECU tables the first commit holds; every other file gets the "not supported" error.
+// the only ECU tables the project holds; every other file gets the "not supported" error.
 using System;
 using System.Collections.Generic;
 using System.IO;
