@@ -1,4 +1,3 @@
-#pragma warning disable CS0618, CS0067
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
