@@ -15,7 +15,7 @@ namespace TortaTra
         /// 11 bytes in total, and Values and Restore both walk it in this table order. Example: row
         /// 3 of table 2 starts at Starts[2] + 3 × 2 = Starts[2] + 6.
         /// </summary>
-        private static readonly int[] Widths = new[] { 1, 2, 2, 2, 2, 2 };
+        internal static readonly int[] Widths = new[] { 1, 2, 2, 2, 2, 2 };
 
         /// <summary>
         /// Entries may share Software, Prefix and Starts and still carry different Tables, as the

@@ -19,7 +19,7 @@ public static partial class MazdaDieselS55W {
     /// holding its tables 0 to 4. Prefix and suffix bytes are not known, so they stay empty.
     /// </summary>
     static MazdaDieselS55W() {
-        Widths = new[] { 1, 2, 2, 2, 2, 2 };
+        Widths = MazdaDieselOriginals.Widths;
         var layouts = new List<Layout>();
         var templates = new List<Template>();
         foreach (var reference in MazdaDieselOriginals.References) {
